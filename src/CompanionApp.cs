@@ -79,6 +79,7 @@ namespace MultiFlightCompanion
         private readonly System.Windows.Forms.Timer updateTimer;
         private readonly Config cfg;
         private readonly ToolStripMenuItem miStartup;
+        private readonly SynchronizationContext uiContext;
         private HttpListener localServer;
         private bool busyUpdate;
         private bool busyShot;
@@ -128,6 +129,7 @@ namespace MultiFlightCompanion
                 Visible = true
             };
             tray.DoubleClick += delegate { ShowSettings(); };
+            uiContext = SynchronizationContext.Current;
 
             hotkeyWin = new HotkeyWindow();
             hotkeyWin.HotkeyPressed += TriggerScreenshot;
@@ -158,7 +160,8 @@ namespace MultiFlightCompanion
 
         private void Notify(string title, string text, ToolTipIcon icon = ToolTipIcon.Info)
         {
-            try { tray.ShowBalloonTip(3500, title, text, icon); } catch { }
+            // Balloons raised by worker threads are shown on the UI thread (Mono draws them only there)
+            try { uiContext.Post(delegate { try { tray.ShowBalloonTip(3500, title, text, icon); } catch { } }, null); } catch { }
         }
 
         private static bool IsMsfsRunning()
@@ -814,7 +817,8 @@ namespace MultiFlightCompanion
 
         private static void OpenUrl(string url)
         {
-            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
+            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+            catch { try { Process.Start("xdg-open", url); } catch { } } // Mono's shell execute never hands a URL on to xdg-open
         }
 
         private static Icon BuildTrayIcon()
