@@ -84,7 +84,7 @@ namespace MultiFlightCompanion
         private bool busyUpdate;
         private bool busyShot;
         private bool pendingUpdate;
-        private static readonly string[] BaseUrls = new[] { "https://simportal.example", "http://simportal.example" };
+        private static readonly string[] BaseUrls = new[] { "https://simportal.example" };
 
         public CompanionApp()
         {

@@ -69,7 +69,10 @@ namespace MultiFlightCompanion.Tests
             Home = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
-            Directory.CreateDirectory(Home);
+            // Mono's TLS trusts the portal stand-in's certificate from the user's store, named by its subject hash
+            string trust = Path.Combine(Home, "config", ".mono", "new-certs", "Trust");
+            Directory.CreateDirectory(trust);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "simportal.crt"), Path.Combine(trust, "9058823e.0"));
             Directory.Delete(PortalDir, true);
             Directory.CreateDirectory(PortalDir);
             lock (portalLog) portalLog.RemoveAll(l => !l.StartsWith("Portal stand-in"));

@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Windows.Forms;
 using Xunit;
 
@@ -95,7 +96,7 @@ namespace MultiFlightCompanion.Tests
         }
 
         [Fact]
-        public void ManualCheckSaysUpToDateWithBothVersions()
+        public void ManualCheckSaysUpToDateWithBothVersionsOrUnreachableWhenHttpsFails()
         {
             Check("1.2.0", "1.2.0", true, app =>
             {
@@ -106,6 +107,19 @@ namespace MultiFlightCompanion.Tests
                 Assert.Contains("Installed: v1.2.0", text);
                 Assert.Contains("Latest on server: v1.2.0", text);
                 AppSession.Close(box);
+                AppSession.WaitUntil(() => !app.Field<bool>("busyUpdate"));
+
+                // A failed https request (here the portal's certificate refused) is not sent again in the clear
+                ServicePointManager.ServerCertificateValidationCallback = delegate { return false; };
+                try
+                {
+                    app.Click("Check for Add-on Updates Now");
+                    box = AppSession.WaitForForm("Multi-Flight Update Check");
+                    Assert.Contains("Could not reach simportal.example.", AppSession.DialogText(box));
+                    AppSession.Close(box);
+                }
+                finally { ServicePointManager.ServerCertificateValidationCallback = null; }
+                Assert.Empty(AppSession.PortalLog("http://simportal.example/"));
             });
         }
 
