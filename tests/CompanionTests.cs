@@ -64,9 +64,8 @@ namespace MultiFlightCompanion.Tests
                     f.Controls.OfType<CheckBox>().Single().Checked = false;
                     f.Controls.OfType<Button>().Single(b => b.Text == "Save").PerformClick();
                 });
-                AppSession.WaitUntil(() => !f.Visible);
+                AppSession.WaitUntil(() => Config.Load().LicenseCode == "MFP-ABCD-1234-WXYZ"); // saved once the dialog has closed
                 Config cfg = Config.Load();
-                Assert.Equal("MFP-ABCD-1234-WXYZ", cfg.LicenseCode);
                 Assert.Equal(AppSession.Home, cfg.CommunityPath);
                 Assert.False(cfg.AutoUpdate);
 
