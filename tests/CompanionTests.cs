@@ -64,8 +64,9 @@ namespace MultiFlightCompanion.Tests
                     f.Controls.OfType<CheckBox>().Single().Checked = false;
                     f.Controls.OfType<Button>().Single(b => b.Text == "Save").PerformClick();
                 });
-                AppSession.WaitUntil(() => Config.Load().LicenseCode == "MFP-ABCD-1234-WXYZ"); // saved once the dialog has closed
+                AppSession.WaitUntil(() => f.IsDisposed); // Settings saves before it disposes its dialog; reading sooner would block that save
                 Config cfg = Config.Load();
+                Assert.Equal("MFP-ABCD-1234-WXYZ", cfg.LicenseCode);
                 Assert.Equal(AppSession.Home, cfg.CommunityPath);
                 Assert.False(cfg.AutoUpdate);
 
