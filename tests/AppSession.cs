@@ -148,7 +148,8 @@ namespace MultiFlightCompanion.Tests
         {
             // Sessions share the UI thread: let this one's first update check (3 s after start) end within it
             WaitUntil(() => started.Elapsed.TotalSeconds > 3.5 && !Field<bool>("busyUpdate"));
-            Click("Exit");
+            // Exit ends the message loop, which may then never handle a call queued after the click: wait for the end instead
+            ui.BeginInvoke((Action)Item("Exit").PerformClick);
             return ended.Wait(15000);
         }
 
