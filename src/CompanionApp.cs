@@ -460,7 +460,7 @@ namespace MultiFlightCompanion
                                 BackColor = Color.Transparent,
                                 Text = "3"
                             };
-                            Label lblBig = new Label
+                            Label lblCaption = new Label
                             {
                                 Dock = DockStyle.Bottom,
                                 Height = 22,
@@ -471,7 +471,7 @@ namespace MultiFlightCompanion
                                 Text = "SCREENSHOT"
                             };
                             f.Controls.Add(lbl);
-                            f.Controls.Add(lblBig);
+                            f.Controls.Add(lblCaption);
 
                             int step = 3;
                             System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 1000 };
@@ -839,8 +839,8 @@ namespace MultiFlightCompanion
                         new PointF(16,25),new PointF(10.5f,26.5f),new PointF(10.5f,25),new PointF(13.5f,23),
                         new PointF(13.5f,17.5f),new PointF(6,19.5f),new PointF(6,17),new PointF(13.5f,13)
                     };
-                    using (SolidBrush star2 = new SolidBrush(Color.FromArgb(255, 210, 63)))
-                        g.FillPolygon(star2, star);
+                    using (SolidBrush starBrush = new SolidBrush(Color.FromArgb(255, 210, 63)))
+                        g.FillPolygon(starBrush, star);
                     return Icon.FromHandle(bmp.GetHicon());
                 }
             }
