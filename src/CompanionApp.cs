@@ -678,10 +678,10 @@ namespace MultiFlightCompanion
         // MSFS 2024 Auto-Start Configuration (via exe.xml background process launching)
         private static string GetMsfsExeXmlPath()
         {
-            string epicPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages\\Microsoft.Limitless_8wekyb3d8bbwe\\LocalCache");
+            string storePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages\\Microsoft.Limitless_8wekyb3d8bbwe\\LocalCache");
             string steamPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft Flight Simulator 2024");
 
-            if (Directory.Exists(epicPath)) return Path.Combine(epicPath, "exe.xml");
+            if (Directory.Exists(storePath)) return Path.Combine(storePath, "exe.xml");
             if (Directory.Exists(steamPath)) return Path.Combine(steamPath, "exe.xml");
             return "";
         }
@@ -751,13 +751,13 @@ namespace MultiFlightCompanion
                 }
 
                 XmlNode addonNodeToEdit = null;
-                XmlNodeList nl = root.SelectNodes("Launch.Addon");
-                if (nl != null)
+                XmlNodeList nodes = root.SelectNodes("Launch.Addon");
+                if (nodes != null)
                 {
-                    foreach (XmlNode node in nl)
+                    foreach (XmlNode node in nodes)
                     {
-                        XmlNode nn = node.SelectSingleNode("Name");
-                        if (nn != null && string.Equals(nn.InnerText.Trim(), "MultiFlight Companion", StringComparison.OrdinalIgnoreCase))
+                        XmlNode nameNode = node.SelectSingleNode("Name");
+                        if (nameNode != null && string.Equals(nameNode.InnerText.Trim(), "MultiFlight Companion", StringComparison.OrdinalIgnoreCase))
                         {
                             addonNodeToEdit = node;
                             break;
@@ -765,7 +765,7 @@ namespace MultiFlightCompanion
                     }
                 }
 
-                string myEmbeddedExePath = Application.ExecutablePath;
+                string exePath = Application.ExecutablePath;
 
                 if (addonNodeToEdit == null)
                 {
@@ -776,7 +776,7 @@ namespace MultiFlightCompanion
                     XmlElement disEl = doc.CreateElement("Disabled");
                     disEl.InnerText = "False";
                     XmlElement pathEl = doc.CreateElement("Path");
-                    pathEl.InnerText = myEmbeddedExePath;
+                    pathEl.InnerText = exePath;
                     addonNodeToEdit.AppendChild(nameEl);
                     addonNodeToEdit.AppendChild(disEl);
                     addonNodeToEdit.AppendChild(pathEl);
@@ -788,7 +788,7 @@ namespace MultiFlightCompanion
                     disabledNode.InnerText = enable ? "False" : "True";
 
                     XmlNode pathNode = addonNodeToEdit.SelectSingleNode("Path") ?? addonNodeToEdit.AppendChild(doc.CreateElement("Path"));
-                    pathNode.InnerText = myEmbeddedExePath;
+                    pathNode.InnerText = exePath;
                 }
 
                 XmlWriterSettings ws = new XmlWriterSettings { Indent = true, IndentChars = "  ", Encoding = Encoding.GetEncoding(1252) };
