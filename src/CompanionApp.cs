@@ -178,8 +178,8 @@ namespace MultiFlightCompanion
                 string existing = Path.Combine(cfg.CommunityPath, "multi-flight-points", "html_ui", "InGamePanels", "MultiFlightPoints", "MultiFlightPoints.js");
                 if (!File.Exists(existing)) return "0.0.0";
                 string js = File.ReadAllText(existing, Encoding.UTF8);
-                Match mm = Regex.Match(js, "MFP_VERSION\\s*=\\s*\"([0-9\\.]+)\"");
-                return mm.Success ? mm.Groups[1].Value : "1.0.0";
+                Match mVer = Regex.Match(js, "MFP_VERSION\\s*=\\s*\"([0-9\\.]+)\"");
+                return mVer.Success ? mVer.Groups[1].Value : "1.0.0";
             }
             catch { return "0.0.0"; }
         }
@@ -188,9 +188,7 @@ namespace MultiFlightCompanion
         {
             try
             {
-                Version v1 = new Version(latest);
-                Version v2 = new Version(current);
-                return v1 > v2;
+                return new Version(latest) > new Version(current);
             }
             catch { return !string.Equals(latest, current, StringComparison.OrdinalIgnoreCase); }
         }
